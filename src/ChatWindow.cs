@@ -49,11 +49,12 @@ public partial class ChatWindow : Window
     internal void ShowPanel(FocusTarget at)
     {
         target = at;
+        // Settings may have changed the languages; the last choice stays when it still can.
         var keep = ChosenLanguage.Id;
+        var enabled = OutputLanguage.All.Where(l => Config.Current.EnabledLanguages.Contains(l.Id)).ToList();
         LanguageBox.Items.Clear();
-        foreach (var l in OutputLanguage.All.Where(l => Config.Current.EnabledLanguages.Contains(l.Id)))
-            LanguageBox.Items.Add(new ComboBoxItem { Content = l.Label, Tag = l, IsSelected = l.Id == keep });
-        if (LanguageBox.SelectedIndex < 0) LanguageBox.SelectedIndex = 0;
+        foreach (var l in enabled) LanguageBox.Items.Add(new ComboBoxItem { Content = l.Label, Tag = l });
+        LanguageBox.SelectedIndex = Math.Max(0, enabled.FindIndex(l => l.Id == keep));
         PlaceText.Text = AI.PlaceName;
         PlaceAt(at.Point);
         Show();
@@ -117,7 +118,6 @@ public partial class ChatWindow : Window
         // A new request cancels the running one.
         running?.Cancel();
         var cts = running = new CancellationTokenSource();
-        var kept = conversation.Count;
         List<object> messages;
         if (explain)
             messages = new()
@@ -127,6 +127,8 @@ public partial class ChatWindow : Window
             };
         else
         {
+            // A question whose reply failed or was cancelled stays unanswered: it is dropped.
+            if (conversation.Count % 2 == 1) conversation.RemoveAt(conversation.Count - 1);
             conversation.Add(new { role = "user", content = text });
             messages = new() { new { role = "system", content =
                 $"Write the user's text in {ChosenLanguage.Label}, clear and natural, keeping its meaning. " +
@@ -142,17 +144,13 @@ public partial class ChatWindow : Window
         try
         {
             await AI.StreamAsync(messages, t => { if (!cts.IsCancellationRequested) output(sb.Append(t).ToString()); }, cts.Token, kind);
-            if (explain) return;
+            if (explain || cts.IsCancellationRequested) return;
             conversation.Add(new { role = "assistant", content = sb.ToString() });
             // Selected, so typing a refinement replaces the text.
             InputBox.SelectAll();
         }
-        catch (Exception ex)
-        {
-            // A request that failed or was cancelled leaves the conversation as it was.
-            if (conversation.Count > kept) conversation.RemoveRange(kept, conversation.Count - kept);
-            if (!cts.IsCancellationRequested) ShowError(ex);
-        }
+        // A cancelled request shows nothing: the user has moved on.
+        catch (Exception ex) { if (!cts.IsCancellationRequested) ShowError(ex); }
     }
 
     private void ShowError(Exception? ex)

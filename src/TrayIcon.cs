@@ -43,9 +43,8 @@ internal sealed class TrayIcon : IDisposable
         // Sign-out can happen while the app runs, so this is decided each time the menu opens.
         menu.Opening += (_, _) => signInItem.Visible = Config.Current.NeedsSignIn;
         menu.Items.Add("Exit", null, (_, _) => exit());
-        var old = icon.ContextMenuStrip;
+        // The old menu isn't disposed: Refresh can run from one of its own clicks.
         icon.ContextMenuStrip = menu;
-        old?.Dispose();
     }
 
     private void Choose(string provider)
