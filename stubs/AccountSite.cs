@@ -180,12 +180,17 @@ public sealed class AccountSite
         return new { Fraction = Math.Min(1, inWindow.Count / (double)max), ResetsAt = inWindow.Count == 0 ? (DateTime?)null : inWindow.Min() + window };
     }
 
+    // What the account page and the billing page both say of the plan.
+    private static string PlanName(Account a) => Offers.FirstOrDefault(p => p.Id == a.Plan)?.Name ?? "Free";
+    private static string State(Account a) => a.Plan == null ? "free" : "active";
+    private static string PlanMessage(Account a) => a.Plan == null ? "You have no plan yet. Choose one to start writing." : "";
+
     private IResult Me(Account a) => Results.Json(new
     {
         a.Email,
-        PlanName = Offers.FirstOrDefault(p => p.Id == a.Plan)?.Name ?? "Free",
-        State = a.Plan == null ? "free" : "active",
-        Message = a.Plan == null ? "You have no plan yet. Choose one to start writing." : "",
+        PlanName = PlanName(a),
+        State = State(a),
+        Message = PlanMessage(a),
         PeriodEnd = a.Ends,
         UsageText = $"{Count(a, FiveHours)} of {FiveHourLimit} requests in 5 hours, {Count(a, Week)} of {WeekLimit} this week",
         DashboardUrl = Url + "/dashboard",
@@ -195,11 +200,11 @@ public sealed class AccountSite
 
     private IResult Billing(Account a) => Results.Json(new
     {
-        PlanName = Offers.FirstOrDefault(p => p.Id == a.Plan)?.Name ?? "Free",
-        State = a.Plan == null ? "free" : "active",
+        PlanName = PlanName(a),
+        State = State(a),
         a.Ends,
         Team = "",
-        Message = a.Plan == null ? "You have no plan yet. Choose one to start writing." : "",
+        Message = PlanMessage(a),
         Plans = Offers.Select(p => new
         {
             p.Name, Path = "/pricing?plan=" + p.Id, Current = p.Id == a.Plan, p.Monthly, p.Yearly,
