@@ -12,7 +12,7 @@ public partial class SettingsWindow : Window
     static readonly Brush Gray = Brushes.Gray;
     static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(47, 111, 235));
 
-    bool refreshing;
+    int refreshing;
     bool ready;
     string dashboardUrl = "";
 
@@ -394,11 +394,11 @@ public partial class SettingsWindow : Window
 
     async Task RefreshAsync()
     {
-        refreshing = true;
-        // The flag stays set across the await, so any save that comes due while the connection
-        // check runs is put off until it ends.
+        refreshing++;
+        // The count stays above zero across the await, so any save that comes due while a
+        // connection check runs is put off until every check has ended.
         try { await RefreshCoreAsync(); }
-        finally { refreshing = false; }
+        finally { refreshing--; }
     }
 
     async Task RefreshCoreAsync()
@@ -435,7 +435,7 @@ public partial class SettingsWindow : Window
             // Test the key the user is typing, without saving a half-finished one.
             var c = Config.Current;
             // The typed key and model go into the shared config only for the check and are put
-            // back afterwards. Because refreshing is set, SaveAll cannot write during the await,
+            // back afterwards. While a check runs, SaveAll cannot write during the await,
             // which keeps the restore from undoing a save.
             var oldKey = c.GeminiKey; var oldModel = c.GeminiModel; var oldProvider = c.Provider;
             c.Provider = "gemini";
@@ -508,7 +508,7 @@ public partial class SettingsWindow : Window
     {
         // Reloading a provider's settings changes the boxes themselves, and the text
         // events that fires must not go back round and write them out again.
-        if (refreshing) { saveTimer.Start(); return; }
+        if (refreshing > 0) { saveTimer.Start(); return; }
 
         var c = Config.Current;
         c.OllamaUrl = UrlBox.Text.Trim();
