@@ -253,7 +253,7 @@ internal static class AI
     {
         "gemini"  => "Gemini",
         "grok"    => "Grok",
-        "account" => Config.IsCloudBuild ? "callaNor" : "callaNor",
+        "account" => "callaNor",
         _         => "Office server",
     };
 }
