@@ -328,8 +328,7 @@ public partial class SettingsWindow : Window
                 // Plans other than the current one get the accent button; the current plan's card
                 // gets the accent border.
                 if (!p.Current) { btn.Background = Accent; btn.Foreground = Brushes.White; }
-                var path = p.Path;
-                btn.Click += (_, _) => OpenSignedIn(path);
+                btn.Click += (_, _) => OpenSignedIn(p.Path);
                 DockPanel.SetDock(btn, Dock.Right);
                 item.Children.Add(btn);
 
@@ -350,9 +349,9 @@ public partial class SettingsWindow : Window
 
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
         var all = new TextBlock { FontSize = 11 };
-        var w = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run("All on the website"));
-        w.Click += (_, _) => OpenSignedIn("/dashboard");
-        all.Inlines.Add(w);
+        var link = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run("All on the website"));
+        link.Click += (_, _) => OpenSignedIn("/dashboard");
+        all.Inlines.Add(link);
         DockPanel.SetDock(all, Dock.Right);
         head.Children.Add(all);
         head.Children.Add(Label("Payments", 11, true, Gray));
